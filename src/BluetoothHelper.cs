@@ -145,16 +145,16 @@ namespace TalveVo
 
                 (m_Devices[p_Device.ToString()] as Device).PinCode = p_Device.PinCode;
 
-                // The scale gets a new BalanceDevice built from p_Device, and the scanner stores
-                // p_Device itself. Neither is the table entry that holds the stream.
+                // The scale gets a new BalanceDevice built from the table entry, and the scanner
+                // stores the entry itself, so both hold its stream.
                 switch (p_Device.Type)
                 {
                     case DeviceType.Balance :
-                        m_Balance = new BalanceDevice(p_Device);
+                        m_Balance = new BalanceDevice(m_Devices[p_Device.ToString()] as Device);
                         break;
 
                     case DeviceType.Douchette :
-                        m_Douchette = p_Device;
+                        m_Douchette = m_Devices[p_Device.ToString()] as Device;
                         break;
                     
                     case DeviceType.Unknown :

@@ -101,7 +101,7 @@ namespace TalveVo
                             // read leftover frames.
                             return;//aucune erreur envoyée par lireUnMessage
                         }
-                    } while (Environment.TickCount - iTickCountAvant > 500);
+                    } while (Environment.TickCount - iTickCountAvant < 500);
                 }
                 catch { throw new Exception("Erreur bluetooth"); }
             }
@@ -164,7 +164,7 @@ namespace TalveVo
                                 Vide_Buf_Recep_BT(p_Device);
                                 return;
                             }
-                        } while (Environment.TickCount - iTickCountAvant > 500);
+                        } while (Environment.TickCount - iTickCountAvant < 500);
                     }
                     catch (Exception e) { throw new Exception("Echec de l'envoi du message au teo 'h'\r" + e.Message); }
                 }
