@@ -178,7 +178,7 @@ namespace StandIns
 
         private void Send(int platform, char code, string rest)
         {
-            m_socket.Send(Encoding.ASCII.GetBytes("\u0002" + platform + " " + code + rest + "\r"));
+            m_socket.Send(Encoding.ASCII.GetBytes((char)STX + platform.ToString() + " " + code + rest + (char)CR));
         }
     }
 }

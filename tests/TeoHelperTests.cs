@@ -83,7 +83,7 @@ namespace TalveVo.Tests
         }
 
         [Fact]
-        public void ErrorPaths()
+        public async Task ErrorPaths()
         {
             Device teo = ConnectScale();
 
@@ -95,8 +95,8 @@ namespace TalveVo.Tests
 
             Device mute = DevicesInRange.Connect("Mute|00:0A:0B:0C:0D:0E|scanner", DeviceType.Unknown);
             Task<Exception> ordre = Task.Run(() => Record.Exception(() => TeoHelper.demandeOrdre(mute)));
-            Assert.True(ordre.Wait(5000));
-            Assert.Equal("Aucune réponse positive reçu du Téo concernant la demande de passage en mode ordre", ordre.Result.Message);
+            Assert.Same(ordre, await Task.WhenAny(ordre, Task.Delay(5000)));
+            Assert.Equal("Aucune réponse positive reçu du Téo concernant la demande de passage en mode ordre", (await ordre).Message);
         }
     }
 }
