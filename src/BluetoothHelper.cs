@@ -67,6 +67,7 @@ namespace TalveVo
             InTheHand.Net.Sockets.BluetoothClient cli = new InTheHand.Net.Sockets.BluetoothClient();
 
             InTheHand.Net.Sockets.BluetoothDeviceInfo[] devinfos = cli.DiscoverDevices();
+            cli.Close();
 
             byte[] macAddress = new byte[6];
             
@@ -182,6 +183,7 @@ namespace TalveVo
 
             if ((m_Devices[p_Device.ToString()] as Device).IsConnected)
             {
+                (m_Devices[p_Device.ToString()] as Device).DualStream.Close();
                 (m_Devices[p_Device.ToString()] as Device).DualStream = null;
                 (m_Devices[p_Device.ToString()] as Device).IsConnected = false;
             }

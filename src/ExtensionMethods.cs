@@ -21,7 +21,7 @@ namespace TalveVo
     {
         /// <summary>
         /// Reads the StringValueAttribute on the enum member; returns null when the member has
-        /// none. A value that matches no named member makes GetField return null.
+        /// none, and also null for a value that matches no named member.
         /// </summary>
         public static string GetStringValue(this Enum value)
         {
@@ -30,6 +30,7 @@ namespace TalveVo
 
             // Get fieldinfo for this type
             FieldInfo fieldInfo = type.GetField(value.ToString());
+            if (fieldInfo == null) { return null; }
 
 
             // Get the stringvalue attributes

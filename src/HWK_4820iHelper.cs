@@ -75,8 +75,8 @@ namespace TalveVo
                 {
                     // i was not incremented past the CR, so octetsRecu[i] is the CR and the byte
                     // before it is data. This decrement only fires when the previous byte is also
-                    // 13. With an immediate CR, i is 0 and the index is -1.
-                    if (octetsRecu[i - 1] == 13)
+                    // 13. An immediate CR leaves i at 0 and gives an empty string.
+                    if (i > 0 && octetsRecu[i - 1] == 13)
                     {
                         i--;
                     }

@@ -108,6 +108,14 @@ namespace InTheHand.Net.Sockets
             m_socket = near;
         }
 
+        public void Close()
+        {
+            if (m_socket != null)
+            {
+                m_socket.Close();
+            }
+        }
+
         public NetworkStream GetStream()
         {
             return new NetworkStream(m_socket, true);

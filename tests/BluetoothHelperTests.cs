@@ -20,9 +20,11 @@ namespace TalveVo.Tests
         {
             Device scale = DevicesInRange.Connect(DevicesInRange.Scale, DeviceType.Balance);
             Assert.True(scale.IsConnected);
+            System.Net.Sockets.NetworkStream stream = scale.DualStream;
 
             Deconnect(scale);
             Assert.False(scale.IsConnected);
+            Assert.Throws<ObjectDisposedException>(() => stream.Write(new byte[] { 0x02 }, 0, 1));
         }
 
         [Fact]

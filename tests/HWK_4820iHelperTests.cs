@@ -23,8 +23,9 @@ namespace TalveVo.Tests
         [Fact]
         public void ErrorPaths()
         {
-            DevicesInRange.Connect("HWK 4820i|00:10:20:3D:4E:5F|scanner|abc", DeviceType.Douchette);
+            DevicesInRange.Connect("HWK 4820i|00:10:20:3D:4E:5F|scanner|abc|", DeviceType.Douchette);
             Assert.Null(HWK_4820iHelper.lireCodeBarre(Douchette, 2));
+            Assert.Equal("", HWK_4820iHelper.lireCodeBarre(Douchette, 1));
 
             Assert.Equal("Appareil non connecté", Assert.Throws<Exception>(() => HWK_4820iHelper.lireCodeBarre(new Device(), 1)).Message);
         }
