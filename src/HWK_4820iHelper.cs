@@ -85,18 +85,18 @@ namespace TalveVo
                 }
                 else
                 {
-                    int liyenDebut = 0;
+                    int indiceDebut = 0;
                     
                     if (i > 3)
                     {
                         // Leading zero bytes in front of the code are skipped before decoding.
-                        while (octetsRecu[liyenDebut] == 0)
+                        while (octetsRecu[indiceDebut] == 0)
                         {
-                            liyenDebut++;
+                            indiceDebut++;
                         }
                         
                         // Decodes from the first non-zero byte up to, but not including, the CR.
-                        return encode.GetString(octetsRecu, liyenDebut, i - liyenDebut);
+                        return encode.GetString(octetsRecu, indiceDebut, i - indiceDebut);
                     }
                     else
                     {

@@ -415,14 +415,14 @@ namespace TalveVo
         public static string lirePeseeSimpleEnCours(BluetoothHelper.Device p_Device)
         {
             byte[] reponse = lireUnMessage(p_Device);
-            string strPtVirgule = "";
+            string strSigne = "";
             if ((reponse != null) && (reponse[3] == 0x30))
             {
                 // Byte 4 equal to '0' is read as a zero weight, returned as "0.000" no matter what
                 // the payload holds. Byte 5 equal to '-' adds a minus sign before the payload.
                 if (reponse[4] == 0x30) { return "0.000"; }
-                else if (reponse[5] == 0x2D) { strPtVirgule = "-"; }
-                return strPtVirgule + Encoding.ASCII.GetString(reponse, 6, reponse.Length - 7);
+                else if (reponse[5] == 0x2D) { strSigne = "-"; }
+                return strSigne + Encoding.ASCII.GetString(reponse, 6, reponse.Length - 7);
             }
             return null;
         }
