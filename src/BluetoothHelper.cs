@@ -199,7 +199,6 @@ namespace TalveVo
         public static string DecToHex(string strVar)
         {
             long lngBase10 = 0;
-            long lngConvert = 0;
             string stTemp = "";
             long lngText = 0;
             lngBase10 = System.Convert.ToInt64(strVar);
@@ -234,8 +233,7 @@ namespace TalveVo
                         stTemp = lngText + stTemp;
                         break;
                 }
-                lngConvert = lngBase10 / 16;
-                lngBase10 = lngConvert;
+                lngBase10 = lngBase10 / 16;
             }
 
             if (stTemp == "")

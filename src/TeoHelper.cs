@@ -203,8 +203,7 @@ namespace TalveVo
                 p_Device.DualStream.Read(btx, 0, 1);               
                 iTickCountApres = Environment.TickCount;
 
-                int iTemp = iTickCountApres - iTickCountAvant;
-                if (iTemp >= 3000)
+                if (iTickCountApres - iTickCountAvant >= 3000)
                 {
                     throw new Exception("Impossible de vider le buffer !!\n\nVérifier l'état du TEO !");                    
                 }
