@@ -130,8 +130,8 @@ namespace TalveVo
                 byte[] message = new byte[11];
                 message[0] = 0x02;              //STX
                 message[1] = 0x68;              //H
-                if (numPlt == 1) { message[2] = 0x31; } //PN
-                else if (numPlt == 2) { message[2] = 0x32; }
+                if (numPlt == PLT1) { message[2] = 0x31; } //PN
+                else if (numPlt == PLT2) { message[2] = 0x32; }
                 else { throw new Exception("Numero plateau n'est pas correcte, ne peut être que '1' ou '2'"); }
                                                 //AM * 6
                 message[3] = (byte)strAmplitude[0];
@@ -186,7 +186,7 @@ namespace TalveVo
             message[1] = 0x69;               //i
             message[2] = 0x0D;              //CR
 
-            try { p_Device.DualStream.Write(message, 0, 3); }
+            try { p_Device.DualStream.Write(message, 0, messageLength); }
             catch { throw new Exception("Erreur bluetooth"); }            
         }
 
@@ -272,8 +272,8 @@ namespace TalveVo
                 int messageLength = 3;
                 byte[] message = new byte[messageLength];
                 message[0] = 0x02;              //STX
-                if (numPlt == 1) { message[1] = 0x74; }//t
-                else if (numPlt == 2) { message[1] = 0x6A; }//j
+                if (numPlt == PLT1) { message[1] = 0x74; }//t
+                else if (numPlt == PLT2) { message[1] = 0x6A; }//j
                 else { throw new Exception("NumPlt erroné."); }
                 message[2] = 0x0D;              //CR                
 
@@ -281,7 +281,7 @@ namespace TalveVo
                 {
                     try
                     {
-                        p_Device.DualStream.Write(message, 0, 3);
+                        p_Device.DualStream.Write(message, 0, messageLength);
                         byte[] reponse = lireUnMessage(p_Device);
                         if ((reponse != null) && (reponse[3] == 0x45))
                         {
@@ -305,8 +305,8 @@ namespace TalveVo
                 int messageLength = 3;
                 byte[] message = new byte[messageLength];
                 message[0] = 0x02;              //STX
-                if (numPlt == 1) { message[1] = 0x7A; }//z
-                else if (numPlt == 2) { message[1] = 0x64; }//d
+                if (numPlt == PLT1) { message[1] = 0x7A; }//z
+                else if (numPlt == PLT2) { message[1] = 0x64; }//d
                 else { throw new Exception("Numéro de plateau erroné"); }
                 message[2] = 0x0D;              //CR
 
@@ -314,7 +314,7 @@ namespace TalveVo
                 // applied more than once.
                 for (int i = 0; i < 3; i++)
                 {
-                    try { p_Device.DualStream.Write(message, 0, 3); }
+                    try { p_Device.DualStream.Write(message, 0, messageLength); }
                     catch { throw new Exception("Erreur bluetooth"); }
                 }
             }
@@ -396,8 +396,8 @@ namespace TalveVo
             // Byte 1 is filled in from the platform number: 'c' for platform 1 and 'f' for
             // platform 2.
             byte[] message = new byte[] { 0x02, 0x00, 0x0D };
-            if (numPlt == 1) { message[1] = 0x63; }//c
-            else if (numPlt == 2) { message[1] = 0x66; }//f
+            if (numPlt == PLT1) { message[1] = 0x63; }//c
+            else if (numPlt == PLT2) { message[1] = 0x66; }//f
             else { throw new Exception("Numéro Plateau erroné"); }
 
             for (int i = 0; i < 3; i++)
